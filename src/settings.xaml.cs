@@ -110,6 +110,9 @@ public partial class settings : ContentPage
         }
 
         Preferences.Set("FrontBack", App.mp.m_szFrontBack);
+
+        // The camera takes the new display turn and camera
+        App.ip.cameraRestart();
     }
 
     private void Cancel_Tapped(
