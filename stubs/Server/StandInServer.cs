@@ -50,11 +50,11 @@ public static class StandInServer
 
                     case "LocateWithPhotoVerify":
                     case "LocateWithPhotoVerifyAndDivision":
-                        string szPhoto = "";
-                        if (Value("photo") != "")
+                        string szPhoto = "", szBase64 = Value("photo");
+                        if (szBase64 != "")
                         {
                             szPhoto = $"photo{Directory.GetFiles(szStore, "photo*.jpg").Length + 1}.jpg";
-                            File.WriteAllBytes(Path.Combine(szStore, szPhoto), Convert.FromBase64String(Value("photo")));
+                            File.WriteAllBytes(Path.Combine(szStore, szPhoto), Convert.FromBase64String(szBase64));
                         }
                         File.AppendAllText(Path.Combine(szStore, "clockings.txt"), string.Join('\t', m_Clocking.Select(Value).Append(szPhoto)) + "\n");
                         return Reply("OK");
