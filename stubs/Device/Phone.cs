@@ -1,6 +1,7 @@
 // Stand-in for the phone that hosts the app: what the platform does for Essentials (preferences,
 // app files, location, display, main thread, dispatcher), starting the app, showing the page in
-// front as text and taking a user's taps and typing. Settings:
+// front as text, showing the app's alerts and prompts, and taking a user's taps, typing and
+// answers. Settings:
 //   PHONE_APPDATA   the app data folder (preferences and app files), else ~/.clockwithphoto
 //   PHONE_LOCATION  "latitude,longitude" of the location fix, else no fix
 using System.Globalization;
@@ -8,15 +9,22 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using ClockWithPhoto;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
 
 namespace Device;
 
 public static class Phone
 {
     static bool m_bReady;
+    static IMauiContext? m_context;
+    static TaskCompletionSource<string?>? m_prompt;
+
+    // The alerts the app gave since it started, as the phone printed them
+    public static List<string> Alerts { get; } = new();
 
     // Starts the app as the platform does and hands back its application
     public static Application Start()
@@ -30,11 +38,61 @@ public static class Phone
             Hook(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => true), (Action<Action>)(action => action()));
             DispatcherProvider.SetCurrent(new InlineDispatcher());
             DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
+            // The dialogs, which MAUI asks the window's services for
+            var services = new ServiceCollection();
+            services.AddKeyedSingleton("Microsoft.Maui.Controls.DisplayAlert", (Func<Page, AlertArguments, Task<bool>>)Alert);
+            services.AddKeyedSingleton("Microsoft.Maui.Controls.DisplayPrompt", (Func<Page, PromptArguments, Task<string?>>)Prompt);
+            m_context = new MauiContext(services.BuildServiceProvider());
             m_bReady = true;
         }
         var app = (Application)MauiProgram.CreateMauiApp().Services.GetRequiredService<IApplication>();
-        ((IApplication)app).CreateWindow(null);
+        Alerts.Clear();
+        m_prompt = null;
+        var window = (Window)((IApplication)app).CreateWindow(null);
+        window.Handler = Attach(new WindowStandIn());
+        Enable();
         return app;
+    }
+
+    static T Attach<T>(T handler) where T : IElementHandler
+    {
+        handler.SetMauiContext(m_context!);
+        return handler;
+    }
+
+    // The tabs and the page in front get a stand-in handler, as a page's dialogs reach the window
+    // only when it has one; a NavigationPage gets none, as its pushes would then never complete
+    static void Enable()
+    {
+        foreach (Page page in new[] { Application.Current!.MainPage!, Front() })
+        {
+            if (page.Handler == null && page is not NavigationPage)
+                page.Handler = Attach(new PageStandIn());
+        }
+    }
+
+    // An alert is printed and closed at once with its button
+    static Task<bool> Alert(Page page, AlertArguments args)
+    {
+        string szAlert = $"{args.Title}: {args.Message} [{args.Cancel}]";
+        Alerts.Add(szAlert);
+        Console.WriteLine("Alert: " + szAlert);
+        return Task.FromResult(false);
+    }
+
+    // A prompt is printed and waits for the user's answer or cancel
+    static Task<string?> Prompt(Page page, PromptArguments args)
+    {
+        Console.WriteLine($"Prompt: {args.Title}: {args.Message}");
+        m_prompt = new TaskCompletionSource<string?>();
+        return m_prompt.Task;
+    }
+
+    static void Answer(string? szText)
+    {
+        var prompt = m_prompt ?? throw new ArgumentException("no prompt is open");
+        m_prompt = null;
+        prompt.SetResult(szText);
     }
 
     static void Hook(Type type, string szMethod, params object[] args) =>
@@ -55,6 +113,7 @@ public static class Phone
     // The page in front as text: its class, then each visible named control
     public static string Show()
     {
+        Enable();
         Page page = Front();
         var sb = new StringBuilder($"== {page.GetType().Name} ==\n");
         Describe(page, sb);
@@ -83,9 +142,11 @@ public static class Phone
         _ => control.ToString() ?? ""
     };
 
-    // One user command on the page in front: tap, type, complete, pick, tab or show
+    // One user command on the page in front: tap, type, complete, pick, tab, show, or on the
+    // open prompt: answer or cancel
     public static void Do(string szCommand)
     {
+        Enable();
         string[] words = szCommand.Trim().Split(' ', 3);
         T Find<T>() where T : class => Front().FindByName(words[1]) as T ?? throw new ArgumentException($"no {typeof(T).Name} named {words[1]}");
         switch (words[0])
@@ -99,7 +160,9 @@ public static class Phone
                 tabs.CurrentPage = tabs.Children[int.Parse(words[1])];
                 break;
             case "show": break;
-            default: throw new ArgumentException("commands: tap NAME, type NAME TEXT, complete NAME, pick NAME INDEX, tab N, show, quit");
+            case "answer": Answer(szCommand.Trim().Split(' ', 2).ElementAtOrDefault(1) ?? ""); break;
+            case "cancel": Answer(null); break;
+            default: throw new ArgumentException("commands: tap NAME, type NAME TEXT, complete NAME, pick NAME INDEX, tab N, show, answer TEXT, cancel, quit");
         }
     }
 
@@ -194,6 +257,17 @@ public static class Phone
             NamedSize.Large => 20,
             _ => 14
         };
+    }
+
+    // Stand-in handlers: no platform view, nothing to map
+    class WindowStandIn() : ElementHandler<IWindow, object>(new PropertyMapper<IWindow, WindowStandIn>())
+    {
+        protected override object CreatePlatformElement() => new();
+    }
+
+    class PageStandIn() : ViewHandler<IView, object>(new PropertyMapper<IView, PageStandIn>())
+    {
+        protected override object CreatePlatformView() => new();
     }
 
     // Runs the app's work at once, on the calling thread

@@ -71,11 +71,9 @@ public abstract class AppTest : IDisposable
         Phone.Start();
     }
 
-    // As the phone takes them: with no test context to wait for a page's async work, as an
-    // alert is never answered here
+    // As the phone takes them
     protected static void Do(params string[] commands)
     {
-        SynchronizationContext.SetSynchronizationContext(null);
         foreach (string szCommand in commands)
             Phone.Do(szCommand);
     }

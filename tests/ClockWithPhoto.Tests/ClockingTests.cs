@@ -98,6 +98,8 @@ public class ClockingTests : AppTest
         Thread.Sleep(500);
         Assert.IsType<selectclockoptions>(Phone.Front());
         Assert.Empty(Clockings());
+        Assert.Equal(["Clocking: Please select a site [Close]", "Clocking: Employee has not been found. Please refresh employee records [Close]",
+            "Clocking: Please select a site [Close]"], Phone.Alerts);
 
         StartApp(new() { ["ClockMethod"] = "1" });
         Do("tap btnIn");

@@ -3,16 +3,20 @@ namespace ClockWithPhoto.Tests;
 public class EnrolTests : AppTest
 {
     [Fact]
-    public void EnrolFromSelectEmployeeSendsThePhotoForThatEmployee()
+    public void EnrolAsksThePINThenSendsThePhotoForThePickedEmployee()
     {
-        StartApp(new() { ["Employees"] = "101|Ann Smith|Cleaning|1001|Ann;;;201|Cara Brown|Security|2001|Cara;;;", ["FaceRecognition"] = "1" });
-        // As Enrol does once the PIN is right
-        App.ip.Navigation.PushAsync(new selectemployee());
-        App.ip.EnableButtons(1);
-        Until(() => Phone.Front() is selectemployee, "the employee choice");
+        StartApp(new() { ["Employees"] = "101|Ann Smith|Cleaning|1001|Ann;;;201|Cara Brown|Security|2001|Cara;;;", ["FaceRecognition"] = "1", ["PIN"] = "4321" });
+        Do("tap btnEnrol", "answer 1111");
+        Until(() => Phone.Alerts.Count == 1, "the alert");
+        Assert.Equal(["Error: Incorrect PIN [Close]"], Phone.Alerts);
+        Assert.IsType<Main>(Phone.Front());
+        Assert.True(Find<Button>("btnIn").IsVisible);
 
+        Do("tap btnEnrol", "answer 4321");
+        Until(() => Phone.Front() is selectemployee, "the employee choice");
         Do("tap btnLogin");
-        Thread.Sleep(300);
+        Until(() => Phone.Alerts.Count == 2, "the alert");
+        Assert.Equal("Clocking: Please select a department [Close]", Phone.Alerts[1]);
         Assert.IsType<selectemployee>(Phone.Front());
         Do("pick cbDepartments 2", "pick cbEmployees 1", "tap btnLogin");
         Until(() => Phone.Front() is Main, "the main page");

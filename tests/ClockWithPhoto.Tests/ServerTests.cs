@@ -30,12 +30,14 @@ public class ServerTests : AppTest
         StartApp();
         Do("tab 1", "tap btnImport", "type tbID 999", "complete tbID");
         Until(() => Phone.Front() is Main, "the import page to close");
+        Assert.Equal(["Customer ID: This customer ID is not recognised [Close]"], Phone.Alerts);
         Assert.Equal("sytaVan Ltd", App.mp.m_szName);
         Assert.False(Preferences.ContainsKey("Name"));
 
         StopServer();
         Do("tab 1", "tap btnImport", "type tbID 4711", "tap btnSave");
-        Thread.Sleep(1000);
+        Until(() => Phone.Alerts.Count == 2, "the alert");
+        Assert.Equal("Communications Problem: Customer server not found [Close]", Phone.Alerts[1]);
         Assert.Equal("sytaVan Ltd", App.mp.m_szName);
         Assert.Equal(Server, App.mp.m_szServer);
         Assert.False(Preferences.ContainsKey("Name"));
