@@ -75,9 +75,11 @@ public partial class clockingconfirm : ContentPage
 		{
 			var audio = audioManager;
 
-            var player = audio.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("bell.wav"));
+            var bell = await FileSystem.OpenAppPackageFileAsync("bell.wav");
+            var player = audio.CreatePlayer(bell);
             if (player != null)
             {
+                player.PlaybackEnded += delegate { player.Dispose(); bell.Dispose(); };
                 player.Play();
             }
 		}

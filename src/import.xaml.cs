@@ -83,6 +83,7 @@ namespace ClockWithPhoto.Views
         {
             // Response popup
             var t = DisplayAlert("Communications Problem", "Customer server not found", "Close");
+            tbID.IsEnabled = true;
 
             return true;
         }
@@ -106,26 +107,33 @@ namespace ClockWithPhoto.Views
                 }
                 else // now save everything in the settings
                 {
-                    ForceSettings(result[0][0], // IP Address
-                    result[0][1], // Project
-                    result[0][2], // getTimeout
-                    result[0][3], // Method
-                    result[0][4], // Name
-                    result[0][5], // Colour
-                    result[0][6], // Image
-                    result[0][10], // PIN
-                    result[0][11], // FrontBack
-                    result[0][16], // ClientID
-                    result[0][17], // Employee Clocking Method
-                    result[0][22],  // Employee Clocking Text colour
-                    result[0][12],  // Clock In Colour
-                    result[0][13],   // Clock Out Colour
-                    result[0][7],    // Face
-                    result[0][20],   // Sound
-                    result[0][21],   // direction check
-                    result[0][40]); // georadius
+                    try
+                    {
+                        ForceSettings(result[0][0], // IP Address
+                        result[0][1], // Project
+                        result[0][2], // getTimeout
+                        result[0][3], // Method
+                        result[0][4], // Name
+                        result[0][5], // Colour
+                        result[0][6], // Image
+                        result[0][10], // PIN
+                        result[0][11], // FrontBack
+                        result[0][16], // ClientID
+                        result[0][17], // Employee Clocking Method
+                        result[0][22],  // Employee Clocking Text colour
+                        result[0][12],  // Clock In Colour
+                        result[0][13],   // Clock Out Colour
+                        result[0][7],    // Face
+                        result[0][20],   // Sound
+                        result[0][21],   // direction check
+                        result[0][40]); // georadius
 
-                    var t1 = DisplayAlert("Customer ID", "Customer settings imported successfully", "Close");
+                        var t1 = DisplayAlert("Customer ID", "Customer settings imported successfully", "Close");
+                    }
+                    catch (Exception ex)
+                    {
+                        var t2 = DisplayAlert("Error", ex.Message, "Close");
+                    }
                 }
             }
 

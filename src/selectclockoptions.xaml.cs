@@ -172,9 +172,11 @@ public partial class selectclockoptions : ContentPage
         // The bell plays only when sound is set to 1.
         if (App.mp.m_nSound == 1)
         {
-            var audioPlayer = this.audioManager.CreatePlayer(await FileSystem.OpenAppPackageFileAsync("bell.wav"));
+            var bell = await FileSystem.OpenAppPackageFileAsync("bell.wav");
+            var audioPlayer = this.audioManager.CreatePlayer(bell);
             if (audioPlayer != null)
             {
+                audioPlayer.PlaybackEnded += delegate { audioPlayer.Dispose(); bell.Dispose(); };
                 audioPlayer.Play();
             }
         }
@@ -428,7 +430,7 @@ public partial class selectclockoptions : ContentPage
         try
         {
             // Site
-            if ((App.mp.m_szClient != "0") && (cbClients.SelectedIndex == 0))
+            if ((App.mp.m_szClient != "0") && (cbClients.SelectedIndex <= 0))
             {
                 await DisplayAlert("Clocking", "Please select a site", "Close");
                 return;
@@ -460,12 +462,6 @@ public partial class selectclockoptions : ContentPage
                 if (cbEmployees.SelectedIndex == 0)
                 {
                     await DisplayAlert("Clocking", "Please select an employee", "Close");
-                    return;
-                }
-                // Division
-                if ((bShowDivisions) && (cbDivisions.SelectedIndex == 0))
-                {
-                    await DisplayAlert("Clocking", "Please select a division", "Close");
                     return;
                 }
 
@@ -508,6 +504,13 @@ public partial class selectclockoptions : ContentPage
                 }
             }
 
+            // Division
+            if ((bShowDivisions) && (cbDivisions.SelectedIndex <= 0))
+            {
+                await DisplayAlert("Clocking", "Please select a division", "Close");
+                return;
+            }
+
             // Get direction
             string szDirn = "In";
             if (App.mp.direction == 1)
@@ -546,7 +549,7 @@ public partial class selectclockoptions : ContentPage
             else
             {
                 // Login
-                LoginTapped(szDirn, szClient, szEmployeeID);
+                await LoginTapped(szDirn, szClient, szEmployeeID);
             }
         }
         catch (Exception ex)

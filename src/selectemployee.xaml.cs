@@ -62,12 +62,12 @@ public partial class selectemployee : ContentPage
     }
     async void Login_Tapped(object sender, EventArgs e)
     {
-        if (cbDepartments.SelectedIndex == 0)
+        if (cbDepartments.SelectedIndex <= 0)
         {
             await DisplayAlert("Clocking", "Please select a department", "Close");
             return;
         }
-        if (cbEmployees.SelectedIndex == 0)
+        if (cbEmployees.SelectedIndex <= 0)
         {
             await DisplayAlert("Clocking", "Please select an employee", "Close");
             return;

@@ -2,8 +2,9 @@
 // device, so a played sound prints one line naming its size instead.
 namespace Plugin.Maui.Audio;
 
-public interface IAudioPlayer
+public interface IAudioPlayer : IDisposable
 {
+    event EventHandler PlaybackEnded;
     void Play();
 }
 
@@ -20,11 +21,16 @@ public class AudioManager : IAudioManager
 
     class AudioPlayer(Stream audioStream) : IAudioPlayer
     {
+        public event EventHandler? PlaybackEnded;
+
         public void Play()
         {
             using var ms = new MemoryStream();
             audioStream.CopyTo(ms);
             Console.WriteLine($"Sound: playing {ms.Length} bytes");
+            PlaybackEnded?.Invoke(this, EventArgs.Empty);
         }
+
+        public void Dispose() => audioStream.Dispose();
     }
 }

@@ -87,25 +87,27 @@ public class ClockingTests : AppTest
     }
 
     [Fact]
-    public void UnknownStaffIDOrMissingSiteSendsNothingAndDropdownSendsThePickedRow()
+    public void UnknownStaffIDOrMissingSiteOrDivisionSendsNothingAndDropdownSendsThePickedRow()
     {
-        StartApp(new() { ["Employees"] = m_szStaff, ["Sites"] = "Head Office|11;;;", ["Client"] = "1" });
+        StartApp(new() { ["Employees"] = m_szStaff, ["Sites"] = "Head Office|11;;;", ["Client"] = "1", ["Name"] = "Evretor", ["Divisions"] = "North|1;;;South|2;;;" });
         ClockByStaffID("btnIn", "9999");
         Do("pick cbClients 1", "tap btnLogin");
         Thread.Sleep(500);
         Assert.IsType<selectclockoptions>(Phone.Front());
         Do("type tbStaff 1001", "pick cbClients 0", "tap btnLogin");
+        Do("pick cbClients 1", "tap btnLogin");
         Thread.Sleep(500);
         Assert.IsType<selectclockoptions>(Phone.Front());
         Assert.Empty(Clockings());
         Assert.Equal(["Clocking: Please select a site [Close]", "Clocking: Employee has not been found. Please refresh employee records [Close]",
-            "Clocking: Please select a site [Close]"], Phone.Alerts);
+            "Clocking: Please select a site [Close]", "Clocking: Please select a division [Close]"], Phone.Alerts);
 
         StartApp(new() { ["ClockMethod"] = "1" });
         Do("tap btnIn");
         Until(() => Phone.Front() is selectclockoptions, "the clocking options");
-        Do("pick cbClients 1", "pick cbDepartments 2", "pick cbEmployees 1", "tap btnLogin");
+        Do("pick cbClients 1", "pick cbDepartments 2", "pick cbEmployees 1", "pick cbDivisions 2", "tap btnLogin");
         Until(() => Clockings().Length == 1, "the clocking at the server");
         Assert.Equal(["201", "In", "11"], Clockings()[0][1..4]);
+        Assert.Equal("South", Clockings()[0][9]);
     }
 }
