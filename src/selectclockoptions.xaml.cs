@@ -335,7 +335,7 @@ public partial class selectclockoptions : ContentPage
                 {
                     // phonetime is always the device clock, while geotime comes from the location
                     // fix when one exists.
-                    string szReply = "LocateWithPhotoVerifyAndDivision?phonetime=" +
+                    string szRequest = "LocateWithPhotoVerifyAndDivision?phonetime=" +
                     App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                     "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                     App.Encrypt(dirn) + "&latitude=" + App.Encrypt(location.Latitude.ToString()) + "&longitude=" +
@@ -345,11 +345,11 @@ public partial class selectclockoptions : ContentPage
                     "&photo=" + App.Encrypt(App.m_Photo) + "&division=" + App.Encrypt(cbDivisions.Items[cbDivisions.SelectedIndex]);
                     // Success goes to HandleClock and failure to HandleClockFail, with
                     // App.messageParent, set in the constructor, passed as the page.
-                    App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                    App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
                 }
                 else
                 {
-                    string szReply = "LocateWithPhotoVerify?phonetime=" +
+                    string szRequest = "LocateWithPhotoVerify?phonetime=" +
                     App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                     "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                     App.Encrypt(dirn) + "&latitude=" + App.Encrypt(location.Latitude.ToString()) + "&longitude=" +
@@ -357,7 +357,7 @@ public partial class selectclockoptions : ContentPage
                     App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                     "&rotaid=" + App.Encrypt(szNotes) +
                     "&photo=" + App.Encrypt(App.m_Photo);
-                    App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                    App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
                 }
             }
             else
@@ -369,7 +369,7 @@ public partial class selectclockoptions : ContentPage
                 // sent as a single space.
                 if ((bShowDivisions))
                 {
-                    string szReply = "LocateWithPhotoVerifyAndDivision?phonetime=" +
+                    string szRequest = "LocateWithPhotoVerifyAndDivision?phonetime=" +
                     App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                     "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                     App.Encrypt(dirn) + "&latitude=" + App.Encrypt(" ") + "&longitude=" +
@@ -377,11 +377,11 @@ public partial class selectclockoptions : ContentPage
                     App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                     "&rotaid=" + App.Encrypt(szNotes) +
                     "&photo=" + App.Encrypt(App.m_Photo) + "&division=" + App.Encrypt(cbDivisions.Items[cbDivisions.SelectedIndex]);
-                    App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                    App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
                 }
                 else
                 {
-                    string szReply = "LocateWithPhotoVerify?phonetime=" +
+                    string szRequest = "LocateWithPhotoVerify?phonetime=" +
                     App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                     "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                     App.Encrypt(dirn) + "&latitude=" + App.Encrypt(" ") + "&longitude=" +
@@ -389,7 +389,7 @@ public partial class selectclockoptions : ContentPage
                     App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                     "&rotaid=" + App.Encrypt(szNotes) +
                     "&photo=" + App.Encrypt(App.m_Photo);
-                    App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                    App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
                 }
             }
         }
@@ -400,18 +400,18 @@ public partial class selectclockoptions : ContentPage
 
             if ((bShowDivisions))
             {
-                string szReply = "LocateWithPhotoVerifyAndDivision?phonetime=" +
+                string szRequest = "LocateWithPhotoVerifyAndDivision?phonetime=" +
                 App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                 "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                 App.Encrypt(dirn) + "&latitude=" + App.Encrypt(" ") + "&longitude=" +
                 App.Encrypt(" ") + "&geotime=" +
                 App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                 "&rotaid=" + App.Encrypt(szNotes) + "&photo=" + App.Encrypt(App.m_Photo) + "&division=" + App.Encrypt(cbDivisions.Items[cbDivisions.SelectedIndex]);
-                App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
             }
             else
             {
-                string szReply = "LocateWithPhotoVerify?phonetime=" +
+                string szRequest = "LocateWithPhotoVerify?phonetime=" +
                 App.Encrypt(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "&employeeID=" + App.Encrypt(szEmployeeID) +
                 "&clientSensor=" + App.Encrypt(szUnit) + "&direction=" +
                 App.Encrypt(dirn) + "&latitude=" + App.Encrypt(" ") + "&longitude=" +
@@ -419,7 +419,7 @@ public partial class selectclockoptions : ContentPage
                 App.Encrypt(dt.ToString("yyyy-MM-dd HH:mm:ss")) + "&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                 "&rotaid=" + App.Encrypt(szNotes) +
                 "&photo=" + App.Encrypt(App.m_Photo);
-                App.mp.CallServerFunctionRetry(szReply, false, HandleClock, HandleClockFail, true, App.messageParent);
+                App.mp.CallServerFunctionRetry(szRequest, false, HandleClock, HandleClockFail, true, App.messageParent);
             }
         }
     }
@@ -449,7 +449,7 @@ public partial class selectclockoptions : ContentPage
             }
 
             // Employee
-            string szEmployeeName = "";
+            string szOnlineID = "";
             string szEmployeeID = "";
             if (App.mp.m_nClockMethod == 1)
             {
@@ -475,7 +475,7 @@ public partial class selectclockoptions : ContentPage
                     if (bits[0] == szEmployeeID)
                     {
                         this.m_szEmployeeFriend = bits[4];
-                        szEmployeeName = bits[3];
+                        szOnlineID = bits[3];
                     }
                 }
             }
@@ -492,7 +492,7 @@ public partial class selectclockoptions : ContentPage
                         szEmployeeID = bits[0];
                         m_szEmployee = bits[1];
                         m_szEmployeeFriend = bits[4];
-                        szEmployeeName = bits[3];
+                        szOnlineID = bits[3];
                     }
                 }
 
@@ -543,7 +543,7 @@ public partial class selectclockoptions : ContentPage
             if (App.mp.m_nDirectionCheck == 1)
             {
                 // Login confirm
-                await Navigation.PushAsync(new clockingconfirm(szEmployeeName, szDirn, szClient, szEmployeeID, this, Plugin.Maui.Audio.AudioManager.Current));
+                await Navigation.PushAsync(new clockingconfirm(szOnlineID, szDirn, szClient, szEmployeeID, this, Plugin.Maui.Audio.AudioManager.Current));
             }
 
             else
