@@ -140,13 +140,6 @@ public partial class Main : ContentPage
 
     private async void btnEnrol_Clicked(object sender, EventArgs e)
     {
-        string savedPIN;
-
-        if (Preferences.ContainsKey("SavedPIN"))
-        {
-            savedPIN = Preferences.Get("SavedPIN", "");
-        }
-
         string result = await DisplayPromptAsync("PIN", "Please enter the customer secure PIN", "OK", "Cancel", null, -1, Keyboard.Numeric);
         // A cancelled prompt returns null, which fails this check unless the configured PIN is
         // also null.

@@ -73,10 +73,8 @@ public partial class clockingconfirm : ContentPage
 	{
 		if (App.mp.m_nSound == 1)
 		{
-			var audio = audioManager;
-
             var bell = await FileSystem.OpenAppPackageFileAsync("bell.wav");
-            var player = audio.CreatePlayer(bell);
+            var player = audioManager.CreatePlayer(bell);
             if (player != null)
             {
                 player.PlaybackEnded += delegate { player.Dispose(); bell.Dispose(); };

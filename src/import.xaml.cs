@@ -82,7 +82,7 @@ namespace ClockWithPhoto.Views
         public bool HandleFail()
         {
             // Response popup
-            var t = DisplayAlert("Communications Problem", "Customer server not found", "Close");
+            DisplayAlert("Communications Problem", "Customer server not found", "Close");
             tbID.IsEnabled = true;
 
             return true;
@@ -103,7 +103,7 @@ namespace ClockWithPhoto.Views
                 // Response
                 if (result.Length == 0 || szIn == "")
                 {
-                    var t1 = DisplayAlert("Customer ID", "This customer ID is not recognised", "Close");
+                    DisplayAlert("Customer ID", "This customer ID is not recognised", "Close");
                 }
                 else // now save everything in the settings
                 {
@@ -128,11 +128,11 @@ namespace ClockWithPhoto.Views
                         result[0][21],   // direction check
                         result[0][40]); // georadius
 
-                        var t1 = DisplayAlert("Customer ID", "Customer settings imported successfully", "Close");
+                        DisplayAlert("Customer ID", "Customer settings imported successfully", "Close");
                     }
                     catch (Exception ex)
                     {
-                        var t2 = DisplayAlert("Error", ex.Message, "Close");
+                        DisplayAlert("Error", ex.Message, "Close");
                     }
                 }
             }
@@ -395,7 +395,7 @@ namespace ClockWithPhoto.Views
                     return;
                 }
             }
-            catch (Exception webEx)
+            catch (Exception)
             {
                 // close
                 if (dataStream != null) dataStream.Dispose();

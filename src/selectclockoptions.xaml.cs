@@ -142,11 +142,9 @@ public partial class selectclockoptions : ContentPage
                 string[][] szDivisionRows = App.mp.getReturnedRows(App.m_szDivisions);
 
                 // Add to combobox
-                int i = 1;
                 foreach (string[] bits in szDivisionRows)
                 {
                     cbDivisions.Items.Add(bits[0]);
-                    i++;
                     selectedDivisions.Add(bits[1]);
                 }
             }
@@ -327,8 +325,7 @@ public partial class selectclockoptions : ContentPage
             {
                 // The fix timestamp is turned into local time so that geotime and phonetime use
                 // the same clock.
-                DateTime dfoo = location.Timestamp.DateTime;
-                DateTime dt = dfoo.ToLocalTime();
+                DateTime dt = location.Timestamp.DateTime.ToLocalTime();
                 // The division endpoint adds the text of the chosen division, so the division
                 // picker must be at a real entry here.
                 if (bShowDivisions)
@@ -577,18 +574,15 @@ public partial class selectclockoptions : ContentPage
             szEmployeeRows = App.mp.getReturnedRows(App.m_szEmployees);
 
             // Add to combobox
-            int i = 1;
             // The department name itself is the filter key, so employees appear only when their
             // column 2 text matches the picker item exactly.
-            string szDept = cbDepartments.Items[cbDepartments.SelectedIndex].ToString();
+            string szDept = cbDepartments.Items[cbDepartments.SelectedIndex];
             foreach (string[] bits in szEmployeeRows)
             {
                 if (szDept == bits[2])
                 {
                     cbEmployees.Items.Add(bits[1]);
                     selectedEmployees.Add(bits[0]);
-
-                    i++;
                 }
             }
         }

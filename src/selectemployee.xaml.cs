@@ -92,7 +92,6 @@ public partial class selectemployee : ContentPage
 
             szEmployeeRows = App.mp.getReturnedRows(App.m_szEmployees);
 
-            int nIndex = 1;
             string szDepartment = cbDepartments.Items[cbDepartments.SelectedIndex];
             foreach (string[] row in szEmployeeRows)
             {
@@ -100,7 +99,6 @@ public partial class selectemployee : ContentPage
                 {
                     cbEmployees.Items.Add(row[1]);
                     selectedEmployees.Add(row[0]);
-                    nIndex++;
                 }
             }
         }
